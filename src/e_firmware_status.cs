@@ -1,0 +1,9 @@
+namespace hipro2_update
+{
+    public enum e_firmware_status
+    {
+        Release = 0,
+        Beta,
+        
+    }
+}
