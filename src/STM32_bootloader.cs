@@ -412,11 +412,11 @@ namespace hipro2_update
 
                 //write flash block
                 if (non_empty_flash && !error)
-                    error = Program_flash_block(Flash.config_pages[0], 0, (uint)ConfigPage_0.Length, ConfigPage_0, false);
+                    error = Program_flash_block(Flash.config_pages[0], (uint)ConfigPage_0.Length, 0, ConfigPage_0, false);
 
                 //Verify
                 if (non_empty_flash && !error)
-                    error = Verify_falsh_block(Flash.config_pages[0], 0, (uint)ConfigPage_0.Length, ConfigPage_0, false);
+                    error = Verify_falsh_block(Flash.config_pages[0], (uint)ConfigPage_0.Length, 0, ConfigPage_0, false);
             }
 
             return error;
