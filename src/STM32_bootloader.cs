@@ -261,7 +261,7 @@ namespace hipro2_update
                 return true;
 
 
-            if (write_error)
+            if (!write_error)
                 write_error = receive_bootloader_Ack_reply();
 
 
@@ -461,8 +461,8 @@ namespace hipro2_update
             // Fimware verstion
             data_lenght = info.Version.Length;
 
-            if (data_lenght > 15)
-                data_lenght = 15;
+            if (data_lenght > 11)
+                data_lenght = 11;
 
             for (int i = 0; i <= data_lenght; i++)
             {
@@ -527,7 +527,7 @@ namespace hipro2_update
 
             for (int index = 0; index < split.Block_start.Length; index++)
             {
-                erase_list_size += (byte)((split.Block_end[index] + (Flash.Flash_page_size - 1) - split.Block_start[index]) / Flash.Flash_page_size);
+                erase_list_size += (byte)((1 + split.Block_end[index] - split.Block_start[index] + (Flash.Flash_page_size - 1)) / Flash.Flash_page_size);
             }
 
 
@@ -540,7 +540,7 @@ namespace hipro2_update
 
                 for (int index = 0; index < split.Block_start.Length; index++)
                 {
-                    byte num_pages = (byte)((split.Block_end[index] + (Flash.Flash_page_size - 1) - split.Block_start[index]) / Flash.Flash_page_size);
+                    byte num_pages = (byte)((1 + split.Block_end[index] - split.Block_start[index] + (Flash.Flash_page_size - 1)) / Flash.Flash_page_size);
                     uint first_page = (split.Block_start[index] - Flash.Flash_start) / Flash.Flash_page_size;
 
                     for (uint i = 0; i < num_pages; i++)
@@ -549,7 +549,8 @@ namespace hipro2_update
                     }
                 }
 
-                execute_EraseMemory_request(erase_list);
+                if (execute_EraseMemory_request(erase_list))
+                    return true;
             }
 
             return false;
@@ -689,7 +690,7 @@ namespace hipro2_update
 
                 result_error = Execute_ReadMemory_request(address, out read_jaltatec_data);
 
-                for (uint i = 0; i < LocalBytesToVerify; i++)
+                for (uint i = 0; i < LocalBytesToVerify && !result_error; i++)
                 {
                     if (read_jaltatec_data[i] != Expected_data[i + address + Data_index_offset - Start_Address])
                         result_error = true;
@@ -750,7 +751,7 @@ namespace hipro2_update
                 Error = Execute_ReadMemory_request(address, out outbuf);
 
 
-                for (uint i = 0; i < LocalBytesToWrite; i++)
+                for (uint i = 0; i < LocalBytesToWrite && !Error; i++)
                 {
                     memory_block[i + (address - Start_add)] = outbuf[i];
                 }
@@ -934,7 +935,7 @@ namespace hipro2_update
         {
             outbuf = STM32_device.read(reply_size, 20000);
 
-            return (outbuf.Length < reply_size);
+            return (outbuf == null || outbuf.Length < reply_size);
         }
 
 
