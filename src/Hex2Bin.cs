@@ -52,7 +52,7 @@ namespace hipro2_update
             Flash.Flash_page_size = flash_page_size;
             Flash.Flash = new byte[(numadd - min_add + 1u)];
 
-            Flash.Flash_page_used = new bool[Flash.Flash.Length / Flash.Flash_page_size];
+            Flash.Flash_page_used = new bool[(Flash.Flash.Length + Flash.Flash_page_size - 1) / Flash.Flash_page_size];
             uint i1;
             for (i1 = 0; i1 < Flash.Flash.Length; ++i1)
                 Flash.Flash[i1] = 0xff;
