@@ -47,7 +47,7 @@ namespace hipro2_update
             Flash.Add_offset = min_add;
             Flash.Min_add = min_add;
             Flash.Max_add = max_add;
-            uint numadd = Flash.Max_add | ((uint)flash_page_size - 1u);
+            uint numadd = Flash.Max_add | (flash_page_size - 1u);
 
             Flash.Flash_page_size = flash_page_size;
             Flash.Flash = new byte[(numadd - min_add + 1u)];
@@ -65,7 +65,7 @@ namespace hipro2_update
                 HexFile.ReadLine();
             IHexErrors ret = Load_hex(HexFile, ref Flash);
             HexFile.Close();
-            if (ret != 0)
+            if (ret != IHexErrors.IHEX_NO_ERROR)
                 return null;
             return Flash;
         }
@@ -96,11 +96,9 @@ namespace hipro2_update
                     {
                         for (uint i = 0; i < line.length; ++i)
                         {
-                            bool exclude = false;
-
                             uint add = line.Address + i;
 
-                            if (add >= Flash_blocks.Block_start[region] && add <= Flash_blocks.Block_end[region] && exclude == false)
+                            if (add >= Flash_blocks.Block_start[region] && add <= Flash_blocks.Block_end[region])
                             {
                                 Flash.Flash[add - Flash.Min_add] = line.Data[i];
                                 Flash.Flash_page_used[(add - Flash.Min_add) / Flash.Flash_page_size] = true;
@@ -131,7 +129,7 @@ namespace hipro2_update
 
                 uint add = line.Address;
                 uint length = line.length;
-                if (ret == 0 && add >= min_search_add && add + length - 1 <= max_search_add)
+                if (ret == IHexErrors.IHEX_NO_ERROR && add >= min_search_add && add + length - 1 <= max_search_add)
                 {
                     if ((min_add == 0) || (add < min_add))
                     {
