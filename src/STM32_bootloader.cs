@@ -601,16 +601,16 @@ namespace hipro2_update
 
 
 
-                bool block_empty = false;
+                bool block_not_empty = false;
 
-                for (int index = 0; index < LocalBytesToWrite && !block_empty; index++)
+                for (int index = 0; index < LocalBytesToWrite && !block_not_empty; index++)
                 {
-                    if (Data[index + (long)address + (long)Add_offset - Block_Address] != 0xff)
-                        block_empty = true;
+                    if (Data[index + address + Add_offset - Block_Address] != 0xff)
+                        block_not_empty = true;
                 }
 
 
-                if (block_empty)
+                if (block_not_empty)
                     result_error = execute_WritteMemory_request(address, address + Add_offset - Block_Address, LocalBytesToWrite, Data);
 
 
@@ -742,16 +742,16 @@ namespace hipro2_update
 
             for (uint address = Start_add; address < (Start_add + Read_Size) && !Error; address += 256)
             {
-                uint LocalBytesToWrite = 256;
-                if ((address + LocalBytesToWrite) > (Start_add + Read_Size))
-                    LocalBytesToWrite = (Start_add + Read_Size) - address;
+                uint LocalBytesToRead = 256;
+                if ((address + LocalBytesToRead) > (Start_add + Read_Size))
+                    LocalBytesToRead = (Start_add + Read_Size) - address;
 
 
                 byte[] outbuf = null;
                 Error = Execute_ReadMemory_request(address, out outbuf);
 
 
-                for (uint i = 0; i < LocalBytesToWrite && !Error; i++)
+                for (uint i = 0; i < LocalBytesToRead && !Error; i++)
                 {
                     memory_block[i + (address - Start_add)] = outbuf[i];
                 }
@@ -962,7 +962,7 @@ namespace hipro2_update
 
             if (!error_reply)
             {
-                reply = STM32_device.read((uint)(reply_size + 1), 10);
+                reply = STM32_device.read(reply_size + 1, 10);
 
 
                 if (reply == null || reply.Length != (reply_size + 1) || reply[reply_size] != ACK)
